@@ -1,0 +1,2 @@
+using System.ComponentModel;using System.Runtime.CompilerServices;
+namespace PostgreSqlStudio.Models;
