@@ -145,7 +145,7 @@ DROP TABLE {GetQualifiedName(table)};
         }
     }
 
-    private static string QuoteIdentifier(string identifier)
+    internal static string QuoteIdentifier(string identifier)
     {
         return "\"" + identifier.Replace("\"", "\"\"") + "\"";
     }

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PostgreSqlStudio;
+
+public partial class App : Application
+{
+}
