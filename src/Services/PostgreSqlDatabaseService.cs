@@ -854,7 +854,8 @@ public sealed class PostgreSqlDatabaseService
             Username = profile.Username,
             Password = profile.Password,
             SslMode = profile.SslMode,
-            ApplicationName = "PostgreSQL Studio"
+            ApplicationName = "PostgreSQL Studio",
+            IncludeErrorDetail = true
         };
         if (profile.ReadOnly)
         {
