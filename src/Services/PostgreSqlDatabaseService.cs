@@ -855,7 +855,8 @@ public sealed class PostgreSqlDatabaseService
             Password = profile.Password,
             SslMode = profile.SslMode,
             ApplicationName = "PostgreSQL Studio",
-            IncludeErrorDetail = true
+            IncludeErrorDetail = true,
+            Pooling = false
         };
         if (profile.ReadOnly)
         {
