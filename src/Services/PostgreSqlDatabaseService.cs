@@ -328,7 +328,7 @@ public sealed class PostgreSqlDatabaseService
             result.RecordsAffected = Math.Max(reader.RecordsAffected, 0);
         }
 
-        foreach (var statement in statements.Where(statement => !statementsWithRows.Contains(statement)))
+        foreach (var statement in statements.Where(statement => statement.StatementType != StatementType.Unknown && !statementsWithRows.Contains(statement)))
         {
             result.Messages.Add(statement.StatementType is StatementType.Insert or StatementType.Update or StatementType.Delete
                 or StatementType.Merge or StatementType.Copy or StatementType.CreateTableAs or StatementType.Select
