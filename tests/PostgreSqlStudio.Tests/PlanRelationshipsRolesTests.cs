@@ -69,20 +69,26 @@ public class PlanRelationshipsRolesTests
     [Fact]
     public async Task RoleIsCreatedGrantedRevokedLockedAndDropped()
     {
-        var admin = await CreateDatabaseAsync(StockSql);
+        var group = "studio_gruppe_" + Guid.NewGuid().ToString("N")[..8];
+        var admin = await CreateDatabaseAsync(StockSql + $"GRANT SELECT ON bestand TO PUBLIC; CREATE ROLE {group};");
         var name = "Studio \"Rolle\" " + Guid.NewGuid().ToString("N")[..8];
         const string password = "pa'ss\\wort; DROP TABLE lager";
         var asRole = admin.Clone();
         (asRole.Username, asRole.Password) = (name, password);
 
         await Service.CreateOrAlterRoleAsync(admin, name, create: true, login: true, createDatabase: false, createRole: false, superuser: false, password);
-        Assert.Contains(await Service.LoadRolesAsync(admin), role => role.Name == name && role.CanLogin && !role.IsSuperuser);
+        await Service.ExecuteNonQueryAsync(admin, $"GRANT {group} TO \"{name.Replace("\"", "\"\"")}\"");
+        Assert.Contains(await Service.LoadRolesAsync(admin), role => role.Name == name && role.CanLogin && !role.IsSuperuser && role.MemberOf == group);
+        Assert.DoesNotContain(await Service.LoadRolesAsync(admin), role => role.Name.StartsWith("pg_"));
         Assert.Contains($"Benutzer: {name}", await Service.TestConnectionAsync(asRole));
         await Assert.ThrowsAsync<PostgresException>(() => ScalarAsync(asRole, "SELECT count(*) FROM lager"));
 
         await Service.GrantOrRevokePrivilegeAsync(admin, name, "TABLE", "public.lager", "select", grant: true);
-        Assert.Contains(await Service.LoadPrivilegesAsync(admin), privilege =>
-            (privilege.Grantee, privilege.ObjectType, privilege.ObjectName, privilege.Privilege, privilege.Grantable) == (name, "TABLE", "public.lager", "SELECT", false));
+        var privileges = (await Service.LoadPrivilegesAsync(admin)).Select(privilege =>
+            (privilege.Grantee, privilege.ObjectType, privilege.ObjectName, privilege.Privilege, privilege.Grantable)).ToList();
+        Assert.Contains((name, "TABLE", "public.lager", "SELECT", false), privileges);
+        Assert.Contains(("PUBLIC", "TABLE", "public.bestand", "SELECT", false), privileges);
+        Assert.Contains(("PUBLIC", "SCHEMA", "public", "USAGE", false), privileges);
         Assert.Equal(2L, await ScalarAsync(asRole, "SELECT count(*) FROM lager"));
 
         await Service.GrantOrRevokePrivilegeAsync(admin, name, "TABLE", "public.lager", "SELECT", grant: false);
