@@ -156,6 +156,18 @@ public sealed class PostgreSqlDatabaseService
             }
         }
 
+        // Constraints, Indizes und Trigger: Tabellen-OID, OID, Schema, Tabelle und Name stehen in den ersten fünf Spalten.
+        (long TableId, DatabaseObjectNode Node) TableChild(NpgsqlDataReader reader, DatabaseObjectKind kind, string label, string sqlPreview,
+            params (string Label, string? Value)[] details) => (reader.GetInt64(0), new DatabaseObjectNode(reader.GetString(4), kind,
+            Describe(label, [("Tabelle", reader.GetString(2) + "." + reader.GetString(3)), ("Name", reader.GetString(4)), .. details]))
+        {
+            ObjectId = reader.GetInt64(1),
+            DatabaseName = database,
+            SchemaName = reader.GetString(2),
+            ObjectName = reader.GetString(4),
+            SqlPreview = sqlPreview
+        });
+
         var tableChildren = new List<(long TableId, DatabaseObjectNode Node)>();
         tableChildren.AddRange(await QueryAsync(connection, $"""
             SELECT a.attrelid::bigint, n.nspname, c.relname, a.attname, format_type(a.atttypid, a.atttypmod), NOT a.attnotnull,
@@ -187,20 +199,13 @@ public sealed class PostgreSqlDatabaseService
             FROM {ConstraintFrom}
             WHERE c.contype IN ('p', 'f', 'u', 'c') AND t.relkind IN ('r', 'p') AND {UserSchemaFilter}
             ORDER BY c.conrelid, position(c.contype::text IN 'pfuc'), c.conname
-            """, reader => (reader.GetInt64(0), new DatabaseObjectNode(reader.GetString(4), reader.GetString(5) switch
+            """, reader => TableChild(reader, reader.GetString(5) switch
             {
                 "p" => DatabaseObjectKind.PrimaryKey,
                 "f" => DatabaseObjectKind.ForeignKey,
                 "u" => DatabaseObjectKind.UniqueConstraint,
                 _ => DatabaseObjectKind.CheckConstraint
-            }, Describe("Constraint", ("Tabelle", reader.GetString(2) + "." + reader.GetString(3)), ("Name", reader.GetString(4)), ("Definition", reader.GetString(6))))
-            {
-                ObjectId = reader.GetInt64(1),
-                DatabaseName = database,
-                SchemaName = reader.GetString(2),
-                ObjectName = reader.GetString(4),
-                SqlPreview = reader.GetString(7)
-            }), cancellationToken));
+            }, "Constraint", reader.GetString(7), ("Definition", reader.GetString(6))), cancellationToken));
 
         tableChildren.AddRange(await QueryAsync(connection, $"""
             SELECT i.indrelid::bigint, i.indexrelid::bigint, n.nspname, t.relname, x.relname, pg_get_indexdef(i.indexrelid),
@@ -208,32 +213,16 @@ public sealed class PostgreSqlDatabaseService
             FROM pg_index i JOIN pg_class x ON x.oid = i.indexrelid JOIN pg_class t ON t.oid = i.indrelid JOIN pg_namespace n ON n.oid = t.relnamespace
             WHERE t.relkind IN ('r', 'p') AND {UserSchemaFilter}
             ORDER BY i.indrelid, x.relname
-            """, reader => (reader.GetInt64(0), new DatabaseObjectNode(reader.GetString(4), DatabaseObjectKind.Index,
-                Describe("Index", ("Tabelle", reader.GetString(2) + "." + reader.GetString(3)), ("Name", reader.GetString(4)),
-                    ("Eindeutig", reader.GetBoolean(6) ? "Ja" : "Nein"), ("Größe", reader.GetString(7)), ("Definition", reader.GetString(5))))
-            {
-                ObjectId = reader.GetInt64(1),
-                DatabaseName = database,
-                SchemaName = reader.GetString(2),
-                ObjectName = reader.GetString(4),
-                SqlPreview = reader.GetString(5) + ";"
-            }), cancellationToken));
+            """, reader => TableChild(reader, DatabaseObjectKind.Index, "Index", reader.GetString(5) + ";",
+                ("Eindeutig", reader.GetBoolean(6) ? "Ja" : "Nein"), ("Größe", reader.GetString(7)), ("Definition", reader.GetString(5))), cancellationToken));
 
         tableChildren.AddRange(await QueryAsync(connection, $"""
             SELECT tg.tgrelid::bigint, tg.oid::bigint, n.nspname, t.relname, tg.tgname, pg_get_triggerdef(tg.oid, true), tg.tgenabled <> 'D'
             FROM pg_trigger tg JOIN pg_class t ON t.oid = tg.tgrelid JOIN pg_namespace n ON n.oid = t.relnamespace
             WHERE NOT tg.tgisinternal AND t.relkind IN ('r', 'p') AND {UserSchemaFilter}
             ORDER BY tg.tgrelid, tg.tgname
-            """, reader => (reader.GetInt64(0), new DatabaseObjectNode(reader.GetString(4), DatabaseObjectKind.Trigger,
-                Describe("Trigger", ("Tabelle", reader.GetString(2) + "." + reader.GetString(3)), ("Name", reader.GetString(4)),
-                    ("Aktiv", reader.GetBoolean(6) ? "Ja" : "Nein"), ("Definition", reader.GetString(5))))
-            {
-                ObjectId = reader.GetInt64(1),
-                DatabaseName = database,
-                SchemaName = reader.GetString(2),
-                ObjectName = reader.GetString(4),
-                SqlPreview = reader.GetString(5) + ";"
-            }), cancellationToken));
+            """, reader => TableChild(reader, DatabaseObjectKind.Trigger, "Trigger", reader.GetString(5) + ";",
+                ("Aktiv", reader.GetBoolean(6) ? "Ja" : "Nein"), ("Definition", reader.GetString(5))), cancellationToken));
 
         foreach (var (tableId, child) in tableChildren)
         {
