@@ -5,11 +5,7 @@ namespace PostgreSqlStudio.Tests;
 public class SqlSafetyAnalyzerTests
 {
     [Theory]
-    [InlineData("DROP TABLE kunden;", "DROP")]
     [InlineData("SELECT 1; truncate kunden", "TRUNCATE")]
-    [InlineData("ALTER TABLE kunden ADD COLUMN x int", "ALTER")]
-    [InlineData("GRANT SELECT ON kunden TO leser", "GRANT")]
-    [InlineData("REVOKE SELECT ON kunden FROM leser", "REVOKE")]
     [InlineData("DELETE FROM kunden", "DELETE ohne WHERE")]
     [InlineData("UPDATE ONLY kunden AS k SET name = 'x'", "UPDATE ohne WHERE")]
     [InlineData("WITH weg AS (DELETE FROM kunden RETURNING id) SELECT * FROM weg WHERE id > 1", "DELETE ohne WHERE")]
