@@ -81,13 +81,13 @@ public partial class DataEditorDialog : Window
             return;
         }
 
-        if (!_data.CanUpdateOrDelete && DataGrid.SelectedItems.Cast<System.Data.DataRowView>().Any(row => row.Row.RowState != System.Data.DataRowState.Added))
+        if (!_data.CanUpdateOrDelete && DataGrid.SelectedItems.OfType<System.Data.DataRowView>().Any(row => row.Row.RowState != System.Data.DataRowState.Added))
         {
             MessageDialog.ShowWarning("Löschen nicht möglich", "Die Tabelle besitzt keinen Primärschlüssel.");
             return;
         }
 
-        foreach (var row in DataGrid.SelectedItems.Cast<System.Data.DataRowView>().ToList())
+        foreach (var row in DataGrid.SelectedItems.OfType<System.Data.DataRowView>().ToList())
         {
             row.Row.Delete();
         }

@@ -548,8 +548,8 @@ public sealed class PostgreSqlDatabaseService
     public async Task<QueryPlanResult> ExplainAsync(ConnectionProfile profile, string sql, bool analyze)
     {
         await using var connection = await OpenAsync(profile);
-        await using var command = new NpgsqlCommand($"EXPLAIN (FORMAT JSON{(analyze ? ", ANALYZE" : string.Empty)}) {TrimStatement(sql)}", connection);
-        using var document = JsonDocument.Parse((string)(await command.ExecuteScalarAsync())!);
+        await using var batch = new NpgsqlBatch(connection) { BatchCommands = { new NpgsqlBatchCommand($"EXPLAIN (FORMAT JSON{(analyze ? ", ANALYZE" : string.Empty)}) {TrimStatement(sql)}") } };
+        using var document = JsonDocument.Parse((string)(await batch.ExecuteScalarAsync())!);
         var root = document.RootElement[0];
         var result = new QueryPlanResult
         {

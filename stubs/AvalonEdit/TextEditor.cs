@@ -23,6 +23,18 @@ public class TextEditor : TextBox
 
     public bool ShowLineNumbers { get; set; }
 
+    // Like AvalonEdit, setting the whole text starts a new undo history.
+    public new string Text
+    {
+        get => base.Text;
+        set
+        {
+            base.Text = value;
+            IsUndoEnabled = false;
+            IsUndoEnabled = true;
+        }
+    }
+
     public TextEditorOptions Options { get; } = new();
 
     public IHighlightingDefinition? SyntaxHighlighting { get; set; }

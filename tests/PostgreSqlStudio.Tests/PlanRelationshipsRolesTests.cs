@@ -37,6 +37,8 @@ public class PlanRelationshipsRolesTests
         Assert.NotNull(analyzedRoot.ActualTotalTime);
         Assert.NotNull(analyzed.PlanningTime);
         Assert.NotNull(analyzed.ExecutionTime);
+        await Assert.ThrowsAsync<PostgresException>(() => Service.ExplainAsync(profile, "SELECT * FROM bestand; DELETE FROM bestand;", analyze: false));
+        Assert.Equal(2L, await ScalarAsync(profile, "SELECT count(*) FROM bestand"));
     }
 
     [Fact]
