@@ -372,7 +372,7 @@ public sealed class PostgreSqlDatabaseService
                                  SELECT 1, position(k.contype::text IN 'pufcx'), format('    CONSTRAINT %I %s', k.conname, pg_get_constraintdef(k.oid, true))
                                  FROM pg_constraint k WHERE k.conrelid = c.oid AND k.contype IN ('p', 'u', 'f', 'c', 'x')) AS lines),
                           CASE WHEN c.relkind = 'p' THEN ' PARTITION BY ' || pg_get_partkeydef(c.oid) ELSE '' END), 0
-            FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace WHERE c.oid = $1
+            FROM {RelationFrom} WHERE c.oid = $1
             UNION ALL
             SELECT pg_get_indexdef(i.indexrelid) || ';', 1
             FROM pg_index i
