@@ -31,7 +31,14 @@ public sealed class ConnectionProfileStore
         foreach (var profile in profiles.Where(profile => profile.RememberPassword && !string.IsNullOrEmpty(profile.ProtectedPassword)))
         {
             var protectedBytes = Convert.FromBase64String(profile.ProtectedPassword!);
-            profile.Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser));
+            try
+            {
+                profile.Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser));
+            }
+            catch (CryptographicException)
+            {
+                // Anderer Benutzer oder Rechner: nur dieses Passwort entfällt, das Profil bleibt.
+            }
         }
 
         return profiles;

@@ -55,6 +55,7 @@ public partial class RoleManagementDialog:Window
  async void DeleteRole_Click(object sender,RoutedEventArgs e)
  {
   if(_selectedRole is null)return;
+  if(_profile.ReadOnly){MessageDialog.ShowWarning("Änderung nicht möglich","Das Verbindungsprofil ist auf Nur-Lesen eingestellt.");return;}
   if(!MessageDialog.Confirm("Rolle löschen?","Die Rolle „"+_selectedRole.Name+"“ wird dauerhaft entfernt."))return;
   try{await _service.DropRoleAsync(_profile,_selectedRole.Name);await ReloadAsync();NewRole_Click(sender,e);}
   catch(Exception ex){MessageDialog.ShowError("Rolle konnte nicht gelöscht werden",ex.Message,ex.ToString());}
@@ -64,6 +65,7 @@ public partial class RoleManagementDialog:Window
  async Task ChangePrivilegeAsync(bool grant)
  {
   if(PrivilegeRoleCombo.SelectedValue is not string role||ObjectTypeCombo.SelectedItem is not string objectType||string.IsNullOrWhiteSpace(ObjectNameText.Text)){MessageDialog.ShowWarning("Angaben fehlen","Rolle, Objekttyp und Objektname sind erforderlich.");return;}
+  if(_profile.ReadOnly){MessageDialog.ShowWarning("Änderung nicht möglich","Das Verbindungsprofil ist auf Nur-Lesen eingestellt.");return;}
   var action=grant?"vergeben":"entziehen";
   if(!MessageDialog.Confirm("Berechtigung "+action+"?",PrivilegesText.Text+" auf "+objectType+" "+ObjectNameText.Text+" für "+role))return;
   try{await _service.GrantOrRevokePrivilegeAsync(_profile,role,objectType,ObjectNameText.Text,PrivilegesText.Text,grant);await ReloadAsync();}
