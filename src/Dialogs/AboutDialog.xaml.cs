@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
-using System.Windows.Controls;
 using PostgreSqlStudio.Services;
 
 namespace PostgreSqlStudio.Dialogs;

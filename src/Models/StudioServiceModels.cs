@@ -1,4 +1,3 @@
-using System.ComponentModel;using System.Runtime.CompilerServices;
 namespace PostgreSqlStudio.Models;
 
 public sealed class SqlSafetyResult

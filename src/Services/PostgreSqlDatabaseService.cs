@@ -1,4 +1,4 @@
-using System.Buffers;using System.Collections.ObjectModel;using System.Data;using System.Data.Common;using System.Diagnostics;using System.Globalization;using System.Text;using System.Text.Json;using System.Text.RegularExpressions;using Npgsql;using PostgreSqlStudio.Models;
+using System.Data;using System.Diagnostics;using System.Text;using System.Text.Json;using System.Text.RegularExpressions;using Npgsql;using PostgreSqlStudio.Models;
 using StatementType = Npgsql.StatementType;
 namespace PostgreSqlStudio.Services;
 public enum TableSqlScriptKind{Select,Insert,Update,Delete,Drop}

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.IO;
 using Microsoft.Win32;
 using PostgreSqlStudio.Dialogs;
 using PostgreSqlStudio.Models;
