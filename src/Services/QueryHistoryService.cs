@@ -8,7 +8,7 @@ namespace PostgreSqlStudio.Services;
 /// </summary>
 public sealed class QueryHistoryService
 {
-    private const int MaximumEntries = 200;
+    internal const int MaximumEntries = 200;
 
     private static string FileName => Path.Combine(AppPaths.DataDirectory, "history.json");
 

@@ -814,10 +814,7 @@ public sealed class MainViewModel : ObservableObject
             return;
         }
 
-        var dialog = new Dialogs.DataEditorDialog(SelectedProfile, SelectedExplorerNode, _databaseService)
-        {
-        };
-        dialog.ShowDialog();
+        new Dialogs.DataEditorDialog(SelectedProfile, SelectedExplorerNode, _databaseService).ShowDialog();
     }
 
     private async Task CreateTableAsync()
@@ -828,9 +825,7 @@ public sealed class MainViewModel : ObservableObject
         }
 
         var schema = SelectedExplorerNode?.SchemaName ?? "public";
-        var dialog = new Dialogs.CreateTableDialog(_databaseService, schema)
-        {
-        };
+        var dialog = new Dialogs.CreateTableDialog(_databaseService, schema);
         if (dialog.ShowDialog() != true)
         {
             return;
@@ -852,9 +847,7 @@ public sealed class MainViewModel : ObservableObject
         }
 
         var schema = SelectedExplorerNode?.SchemaName ?? "public";
-        var dialog = new Dialogs.CreateViewDialog(_databaseService, schema)
-        {
-        };
+        var dialog = new Dialogs.CreateViewDialog(_databaseService, schema);
         if (dialog.ShowDialog() != true)
         {
             return;
@@ -1114,7 +1107,7 @@ public sealed class MainViewModel : ObservableObject
         };
 
         History.Insert(0, entry);
-        while (History.Count > 200)
+        while (History.Count > QueryHistoryService.MaximumEntries)
         {
             History.RemoveAt(History.Count - 1);
         }
