@@ -348,8 +348,8 @@ public sealed class MainViewModel : ObservableObject
             }
         }
 
-        _operationCancellation?.Dispose();
-        _operationCancellation = new CancellationTokenSource();
+        var profile = SelectedProfile;
+        var cancellation = _operationCancellation = new CancellationTokenSource();
         IsExecuting = true;
         StatusText = "SQL wird ausgeführt …";
         ResultSets.Clear();
@@ -360,7 +360,7 @@ public sealed class MainViewModel : ObservableObject
 
         try
         {
-            var execution = await _databaseService.ExecuteAsync(SelectedProfile, sql, MaximumRows, CommandTimeoutSeconds, _operationCancellation.Token);
+            var execution = await _databaseService.ExecuteAsync(profile, sql, MaximumRows, CommandTimeoutSeconds, cancellation.Token);
             foreach (var set in execution.ResultSets)
             {
                 ResultSets.Add(set);
@@ -374,30 +374,33 @@ public sealed class MainViewModel : ObservableObject
             StatusText = execution.WasTruncated
                 ? "Abfrage beendet; Anzeige wurde begrenzt."
                 : "Abfrage erfolgreich ausgeführt.";
-            await AddHistoryAsync(sql, startedAt, execution.Duration, true, null);
+            await AddHistoryAsync(profile, sql, startedAt, execution.Duration, true, null);
         }
         catch (OperationCanceledException)
         {
             StatusText = "Abfrage abgebrochen.";
             Messages = "Die Ausführung wurde durch den Benutzer abgebrochen.";
-            await AddHistoryAsync(sql, startedAt, DateTimeOffset.Now - startedAt, false, "Abgebrochen");
+            await AddHistoryAsync(profile, sql, startedAt, DateTimeOffset.Now - startedAt, false, "Abgebrochen");
         }
         catch (Exception exception)
         {
             LogService.Error("SQL-Ausführung fehlgeschlagen.", exception);
-            var error = PostgreSqlErrorFormatter.Format(exception, SelectedProfile);
+            var error = PostgreSqlErrorFormatter.Format(exception, profile);
             var friendly = error.Message;
             Messages = friendly + Environment.NewLine + Environment.NewLine + exception;
             StatusText = "SQL-Ausführung fehlgeschlagen.";
             DurationText = FormatDuration(DateTimeOffset.Now - startedAt);
-            await AddHistoryAsync(sql, startedAt, DateTimeOffset.Now - startedAt, false, friendly);
+            await AddHistoryAsync(profile, sql, startedAt, DateTimeOffset.Now - startedAt, false, friendly);
             MessageDialog.ShowError("SQL-Fehler", friendly, exception.ToString(), error.Recommendation);
         }
         finally
         {
             IsExecuting = false;
-            _operationCancellation?.Dispose();
-            _operationCancellation = null;
+            if (_operationCancellation == cancellation)
+            {
+                _operationCancellation = null;
+            }
+            cancellation.Dispose();
         }
     }
 
@@ -522,14 +525,20 @@ public sealed class MainViewModel : ObservableObject
             return;
         }
 
-        _operationCancellation?.Dispose();
-        _operationCancellation = new CancellationTokenSource();
+        var profile = SelectedProfile;
+        var cancellation = _operationCancellation = new CancellationTokenSource();
         IsBusy = true;
         StatusText = status;
 
         try
         {
-            var roots = await _databaseService.LoadExplorerAsync(SelectedProfile, _operationCancellation.Token);
+            var roots = await _databaseService.LoadExplorerAsync(profile, cancellation.Token);
+            if (SelectedProfile?.Id != profile.Id)
+            {
+                StatusText = "Profil gewechselt; stellen Sie die Verbindung neu her.";
+                return;
+            }
+
             ExplorerRoots.Clear();
             foreach (var root in roots)
             {
@@ -538,7 +547,7 @@ public sealed class MainViewModel : ObservableObject
 
             IsConnected = true;
             StatusText = "Verbunden; Datenbankstruktur geladen.";
-            Messages = $"Verbindung zu {SelectedProfile.Host}/{SelectedProfile.Database} hergestellt.\nSSL-Modus: {SelectedProfile.SslMode}\nNur-Lesen: {(SelectedProfile.ReadOnly ? "Ja" : "Nein")}";
+            Messages = $"Verbindung zu {profile.Host}/{profile.Database} hergestellt.\nSSL-Modus: {profile.SslMode}\nNur-Lesen: {(profile.ReadOnly ? "Ja" : "Nein")}";
         }
         catch (OperationCanceledException)
         {
@@ -548,7 +557,7 @@ public sealed class MainViewModel : ObservableObject
         {
             IsConnected = false;
             LogService.Error("Verbindungsaufbau fehlgeschlagen.", exception);
-            var error = PostgreSqlErrorFormatter.Format(exception, SelectedProfile);
+            var error = PostgreSqlErrorFormatter.Format(exception, profile);
             MessageDialog.ShowError(
                 "Verbindung fehlgeschlagen",
                 error.Message,
@@ -559,8 +568,11 @@ public sealed class MainViewModel : ObservableObject
         finally
         {
             IsBusy = false;
-            _operationCancellation?.Dispose();
-            _operationCancellation = null;
+            if (_operationCancellation == cancellation)
+            {
+                _operationCancellation = null;
+            }
+            cancellation.Dispose();
         }
     }
 
@@ -868,11 +880,12 @@ public sealed class MainViewModel : ObservableObject
             return;
         }
 
+        var profile = SelectedProfile;
         try
         {
             IsBusy = true;
             StatusText = "Datenbankobjekt wird angelegt …";
-            await _databaseService.ExecuteNonQueryAsync(SelectedProfile, sql);
+            await _databaseService.ExecuteNonQueryAsync(profile, sql);
             Messages = sql;
             StatusText = successMessage;
             await LoadExplorerCoreAsync("Datenbankstruktur wird aktualisiert …");
@@ -880,7 +893,7 @@ public sealed class MainViewModel : ObservableObject
         catch (Exception exception)
         {
             LogService.Error("DDL-Ausführung fehlgeschlagen.", exception);
-            var error = PostgreSqlErrorFormatter.Format(exception, SelectedProfile);
+            var error = PostgreSqlErrorFormatter.Format(exception, profile);
             MessageDialog.ShowError(
                 "Datenbankobjekt konnte nicht angelegt werden",
                 error.Message,
@@ -901,11 +914,13 @@ public sealed class MainViewModel : ObservableObject
             return;
         }
 
+        var profile = SelectedProfile;
+        var node = SelectedExplorerNode;
         try
         {
             IsBusy = true;
             StatusText = "DDL wird erzeugt …";
-            var ddl = await _databaseService.GenerateDdlAsync(SelectedProfile, SelectedExplorerNode);
+            var ddl = await _databaseService.GenerateDdlAsync(profile, node);
             if (string.IsNullOrWhiteSpace(ddl))
             {
                 MessageDialog.ShowWarning(
@@ -914,7 +929,7 @@ public sealed class MainViewModel : ObservableObject
                 return;
             }
 
-            var document = new SqlDocumentViewModel($"DDL {SelectedExplorerNode.Name}", ddl)
+            var document = new SqlDocumentViewModel($"DDL {node.Name}", ddl)
             {
                 IsDirty = false
             };
@@ -925,7 +940,7 @@ public sealed class MainViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            var error = PostgreSqlErrorFormatter.Format(exception, SelectedProfile);
+            var error = PostgreSqlErrorFormatter.Format(exception, profile);
             MessageDialog.ShowError(
                 "DDL konnte nicht erzeugt werden",
                 error.Message,
@@ -1050,9 +1065,11 @@ public sealed class MainViewModel : ObservableObject
             resultSet.Rows.RowFilter = string.Join(" OR ", filters);
             RowCountText = $"{resultSet.Rows.Count:N0} von {resultSet.RowCount:N0} Zeilen";
         }
-        catch (System.Data.EvaluateException)
+        catch (System.Data.EvaluateException exception)
         {
             resultSet.Rows.RowFilter = string.Empty;
+            RowCountText = $"{resultSet.RowCount:N0} Zeilen";
+            StatusText = $"Filter konnte nicht angewendet werden: {exception.Message}";
         }
     }
 
@@ -1088,18 +1105,13 @@ public sealed class MainViewModel : ObservableObject
             && !IsExecuting;
     }
 
-    private async Task AddHistoryAsync(string sql, DateTimeOffset startedAt, TimeSpan duration, bool successful, string? error)
+    private async Task AddHistoryAsync(ConnectionProfile profile, string sql, DateTimeOffset startedAt, TimeSpan duration, bool successful, string? error)
     {
-        if (SelectedProfile is null)
-        {
-            return;
-        }
-
         var entry = new QueryHistoryEntry
         {
             ExecutedAt = startedAt,
-            ProfileName = SelectedProfile.Name,
-            Database = SelectedProfile.Database,
+            ProfileName = profile.Name,
+            Database = profile.Database,
             Sql = sql.Length <= 50000 ? sql : sql[..50000],
             DurationMilliseconds = (long)duration.TotalMilliseconds,
             Successful = successful,
